@@ -12,7 +12,7 @@ using ZXing;
 
 namespace Feijian {
 internal static class Program {
-    internal static string Origin = "https://feijian-drop.example/";
+    internal static string Origin = BuildConfig.Origin;
     private const string AlternateOrigin = "https://feijian-hub.example/";
     /// <summary>
     /// Accepts only an https URL on Origin's or AlternateOrigin's authority, with path "/", no
