@@ -28,9 +28,9 @@ namespace Feijian {
     if(file==null){status.Text="正在下载并校验…";var p=new Progress<int>(n=>progress.Value=n);file=await Task.Run(()=>Updates.Download(info,n=>((IProgress<int>)p).Report(n)));status.Text="校验完成，请确认启动安装。";action.Text="启动安装";return;}
     bool ok=await Task.Run(()=>Updates.VerifyFile(file,info));
     // A changed file is deleted and file cleared, so the next click downloads again.
-    if(!ok){try{File.Delete(file);Directory.Delete(Path.GetDirectoryName(file));}catch{}file=null;action.Text="重新下载";throw new Exception("安装包已变化，请重新下载。");}
+    if(!ok){try{File.Delete(file);Directory.Delete(Path.GetDirectoryName(file));}catch{}file=null;action.Text="重新下载";status.Text="更新失败：安装包已变化，请重新下载。";return;}
     // msiexec is taken from the system directory, not resolved through the search path.
-    ProcessStartInfo startInfo=new ProcessStartInfo();startInfo.FileName=Path.Combine(Environment.SystemDirectory,"msiexec.exe");startInfo.Arguments="/i \""+file+"\"";startInfo.UseShellExecute=true;Process.Start(startInfo);installerStarted=true;Application.Exit();
+    ProcessStartInfo startInfo=new ProcessStartInfo();startInfo.FileName=Path.Combine(Environment.SystemDirectory,"msiexec.exe");startInfo.Arguments="/i \""+file+"\"";startInfo.UseShellExecute=true;Process.Start(startInfo);installerStarted=true;Environment.Exit(0);
    }catch(Exception e){status.Text="更新失败："+e.Message;if(file==null)action.Text="重试下载";}
    finally{busy=false;action.Enabled=true;}
   }
