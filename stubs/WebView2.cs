@@ -36,6 +36,7 @@ public class CoreWebView2DownloadStartingEventArgs : EventArgs {
 public class CoreWebView2 {
     private readonly Control owner;
     private readonly TextBox address;
+    private string source;
     public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
     public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
     public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
@@ -43,8 +44,8 @@ public class CoreWebView2 {
     public void Navigate(string uri) {
         var e = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
         if (NavigationStarting != null) { NavigationStarting(this, e); }
-        if (e.Cancel) { address.Text = (string)address.Tag; return; }
-        address.Text = uri; address.Tag = uri;
+        if (e.Cancel) { address.Text = source; return; }
+        address.Text = source = uri;
         Task.Run(() => {
             WebRequest request = WebRequest.Create(uri);
             WebResponse response = request.GetResponse();
