@@ -163,7 +163,7 @@ internal sealed class MainWindow : Form {
             if (update == null) {
                 // "Already up to date" and error messages appear only for an interactive request;
                 // a silent check shows nothing.
-                if (interactivePending) { MessageBox.Show(this, "当前已是最新版本。" + Environment.NewLine + "当前版本：1.4.2（build " + 10 + "）", "检查更新"); }
+                if (interactivePending) { MessageBox.Show(this, "当前已是最新版本。" + Environment.NewLine + "当前版本：" + Updates.CurrentVersion + "（build " + Updates.CurrentBuild + "）", "检查更新"); }
                 return;
             }
             updateDialogOpen = true;
