@@ -1,10 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -55,7 +55,7 @@ internal static class Program {
 internal sealed class MainWindow : Form {
     private readonly WebView2 web;
     private readonly ToolStripLabel downloadStatus = new ToolStripLabel();
-    private readonly System.Collections.Generic.Dictionary<CoreWebView2DownloadOperation, EventHandler<object>> downloads = new System.Collections.Generic.Dictionary<CoreWebView2DownloadOperation, EventHandler<object>>();
+    private readonly Dictionary<CoreWebView2DownloadOperation, EventHandler<object>> downloads = new Dictionary<CoreWebView2DownloadOperation, EventHandler<object>>();
     private bool checking, updateDialogOpen, interactivePending;
     public MainWindow() {
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
@@ -81,8 +81,8 @@ internal sealed class MainWindow : Form {
                 string profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Feijian", "WebView2Profile");
                 CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, profile);
                 await web.EnsureCoreWebView2Async(environment);
-                web.CoreWebView2.NavigationStarting += new EventHandler<CoreWebView2NavigationStartingEventArgs>(OnNavigationStarting);
-                web.CoreWebView2.DownloadStarting += new EventHandler<CoreWebView2DownloadStartingEventArgs>(OnDownloadStarting);
+                web.CoreWebView2.NavigationStarting += OnNavigationStarting;
+                web.CoreWebView2.DownloadStarting += OnDownloadStarting;
                 // Marking the request handled with no new window set keeps every new-window
                 // request inside this shell.
                 web.CoreWebView2.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; };
@@ -141,7 +141,7 @@ internal sealed class MainWindow : Form {
     protected override void OnFormClosed(FormClosedEventArgs e) {
         // Handlers are detached on close so that later download events cannot touch the disposed
         // form.
-        foreach (System.Collections.Generic.KeyValuePair<CoreWebView2DownloadOperation, EventHandler<object>> item in downloads) { item.Key.StateChanged -= item.Value; item.Key.BytesReceivedChanged -= item.Value; }
+        foreach (KeyValuePair<CoreWebView2DownloadOperation, EventHandler<object>> item in downloads) { item.Key.StateChanged -= item.Value; item.Key.BytesReceivedChanged -= item.Value; }
         downloads.Clear();
         base.OnFormClosed(e);
     }
@@ -201,7 +201,7 @@ internal sealed class MainWindow : Form {
         if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out destination) || !Uri.TryCreate(Program.Origin, UriKind.Absolute, out canonical) || destination.GetLeftPart(UriPartial.Authority) != canonical.GetLeftPart(UriPartial.Authority)) { e.Cancel = true; return; }
         // Navigations to these paths are cancelled and turned into native actions. BeginInvoke
         // runs the action after the event handler has returned.
-        if (destination.AbsolutePath == "/native-update" || destination.AbsolutePath == "/native-update/") { e.Cancel = true; this.BeginInvoke(new System.Action(async delegate { await CheckUpdate(true); })); return; }
+        if (destination.AbsolutePath == "/native-update" || destination.AbsolutePath == "/native-update/") { e.Cancel = true; BeginInvoke(new Action(async delegate { await CheckUpdate(true); })); return; }
         if (destination.AbsolutePath == "/native-scan") { e.Cancel = true; BeginInvoke(new Action(Scan)); }
     }
 }
