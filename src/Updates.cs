@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace Feijian {
@@ -23,7 +25,7 @@ namespace Feijian {
   internal static UpdateInfo Parse(byte[] envelope){return ParseForVersion(envelope,CurrentVersion,CurrentBuild);}
   internal static UpdateInfo ParseForVersion(byte[] envelope,string installedVersion,int installedBuild){
    var serializer=new JavaScriptSerializer{MaxJsonLength=65536};
-   var outer=serializer.Deserialize<UpdateEnvelope>(System.Text.Encoding.UTF8.GetString(envelope));
+   var outer=serializer.Deserialize<UpdateEnvelope>(Encoding.UTF8.GetString(envelope));
    if(outer==null||outer.payload==null||outer.signature==null) throw new Exception("更新签名缺失。");
    var payload=Convert.FromBase64String(outer.payload);var signature=Convert.FromBase64String(outer.signature);
    using(var rsa=new RSACryptoServiceProvider()){
@@ -33,12 +35,12 @@ namespace Feijian {
     if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),signature))throw new Exception("更新签名校验失败。");
    }
    // The strict UTF-8 decoder throws on invalid bytes instead of replacing them.
-   var info=serializer.Deserialize<UpdateInfo>(new System.Text.UTF8Encoding(false,true).GetString(payload));
+   var info=serializer.Deserialize<UpdateInfo>(new UTF8Encoding(false,true).GetString(payload));
    Version latest,installed;
    // The version must be plain major.minor.patch with no leading zeros, and the path must be
    // exactly /updates/Feijian-<version>.msi, so a signed notice cannot point at another file or
    // another version's installer.
-   if(info==null||info.schema!=1||info.platform!="windows"||!Version.TryParse(info.version,out latest)||!Version.TryParse(installedVersion,out installed)||latest.Revision!=-1||latest.Build<0||!System.Text.RegularExpressions.Regex.IsMatch(info.version,"^(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)$")||info.build<1||info.size<=0||info.size>500L*1024*1024||info.sha256==null||!System.Text.RegularExpressions.Regex.IsMatch(info.sha256,"^[0-9a-f]{64}$")||info.path==null||!System.Text.RegularExpressions.Regex.IsMatch(info.path,"^/updates/Feijian-[0-9]+\\.[0-9]+\\.[0-9]+\\.msi$")||info.path!="/updates/Feijian-"+info.version+".msi"||info.notes==null||info.notes.Length>4000)throw new Exception("更新信息格式无效。");
+   if(info==null||info.schema!=1||info.platform!="windows"||!Version.TryParse(info.version,out latest)||!Version.TryParse(installedVersion,out installed)||latest.Revision!=-1||latest.Build<0||!Regex.IsMatch(info.version,"^(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)$")||info.build<1||info.size<=0||info.size>500L*1024*1024||info.sha256==null||!Regex.IsMatch(info.sha256,"^[0-9a-f]{64}$")||info.path==null||!Regex.IsMatch(info.path,"^/updates/Feijian-[0-9]+\\.[0-9]+\\.[0-9]+\\.msi$")||info.path!="/updates/Feijian-"+info.version+".msi"||info.notes==null||info.notes.Length>4000)throw new Exception("更新信息格式无效。");
    int compare=latest.CompareTo(installed);
    // Version and build must move in the same direction: a newer version needs a higher build, an
    // older one a lower build, and an equal version the same build; any mix is rejected rather than
